@@ -1,0 +1,31 @@
+using System;
+using System.Runtime.InteropServices;
+
+[StructLayout(LayoutKind.Sequential, Pack = 1)]
+public class ProtoClientHeader
+{
+    public byte prefix;
+    public byte receiver_id;
+    public byte sender_id;
+    public UInt16 protoid;
+    public UInt16 datalen;
+}
+
+#region v3协议
+
+/// <summary>
+///版本3协议帧头结构
+/// </summary>
+[StructLayout(LayoutKind.Sequential, Pack = 1)]
+public class ProtoV3Header
+{
+    public byte flag;
+    public UInt16 datalen;
+    public UInt16 seqnum;
+    public robot_property_t robot;
+    public module_propert_t receiver;
+    public module_propert_t sender;
+    public UInt16 protoid;
+    public byte crc8;
+}
+#endregion

@@ -1,0 +1,319 @@
+using System;
+using RMClientAssist_MarkRecognition;
+
+namespace com.clientassist.protocol
+{
+    public abstract class ProtocolBase
+    {
+        public int ProcessID { get; }
+        public ProcessType ProcessTYPE { get; }
+
+        public ThreadType ThreadTYPE { get; }
+
+
+        protected ProtocolBase(int processID, ProcessType processType, ThreadType threadType)
+        {
+            ProcessID = processID;
+            ProcessTYPE = processType;
+            ThreadTYPE = threadType;
+        }
+
+
+    }
+
+
+    /// <summary>
+    /// 心跳协议
+    /// </summary>
+    public class HeartbeatProtocol : ProtocolBase
+    {
+
+        public HeartbeatProtocol(int processID, ProcessType type1, ThreadType type2)
+            : base(processID, type1, type2)
+        {
+
+        }
+
+        public byte[] ToByteArray()
+        {
+
+            var data = new byte[ProtocolDefinition.LENGTH_PROCESSID+ ProtocolDefinition.LENGTH_THREADID *2];
+            BitConverter.GetBytes(ProcessID).CopyTo(data, ProtocolDefinition.INDEX_PROCESSID);
+            data[ProtocolDefinition.INDEX_PROCESSTYPE] = (byte)ProcessTYPE;
+            data[ProtocolDefinition.INDEX_THREADTYPE] = (byte)ThreadTYPE;
+            return data;
+        }
+
+        public static HeartbeatProtocol FromByteArray(byte[] data)
+        {
+            if (data.Length != ProtocolDefinition.LENGTH_PROCESSID + ProtocolDefinition.LENGTH_THREADID * 2) return null;
+            var processID = BitConverter.ToInt32(data, ProtocolDefinition.INDEX_PROCESSID);
+            var type1 = (ProcessType)data[ProtocolDefinition.INDEX_PROCESSTYPE];
+            var type2 = (ThreadType)data[ProtocolDefinition.INDEX_THREADTYPE];
+            return new HeartbeatProtocol( processID, type1,type2 );
+        }
+    
+
+    }
+
+
+    /// <summary>
+    /// 数据协议
+    /// </summary>
+    public class DataProtocol : ProtocolBase
+    {
+        public int DatasLength { get; }
+        public byte[] Datas { get; }
+
+        public DataProtocol(int processID, ProcessType type1, ThreadType type2, byte[] datas)
+            : base(processID, type1, type2)
+        {
+            Datas = datas;
+            DatasLength = datas.Length;
+        }
+
+        public byte[] ToByteArray()
+        {
+
+            var data = new byte[ProtocolDefinition.LENGTH_PROCESSID + ProtocolDefinition.LENGTH_THREADID * 2 + ProtocolDefinition.LENGTH_DATA+Datas.Length];
+            BitConverter.GetBytes(ProcessID).CopyTo(data, ProtocolDefinition.INDEX_PROCESSID);
+            data[ProtocolDefinition.INDEX_PROCESSTYPE] = (byte)ProcessTYPE;
+            data[ProtocolDefinition.INDEX_THREADTYPE] = (byte)ThreadTYPE;
+            BitConverter.GetBytes(DatasLength).CopyTo(data, ProtocolDefinition.INDEX_DATALENGTH);
+            Array.Copy(Datas, 0, data, ProtocolDefinition.INDEX_DATA, Datas.Length);
+            return data;
+
+        }
+
+        public static DataProtocol FromByteArray(byte[] data)
+        {
+            var HEADER_LENGTH = ProtocolDefinition.LENGTH_PROCESSID + ProtocolDefinition.LENGTH_THREADID * 2 + ProtocolDefinition.LENGTH_DATA;
+            if (data.Length < HEADER_LENGTH) return null;
+
+            var processID = BitConverter.ToInt32(data, ProtocolDefinition.INDEX_PROCESSID);
+            var type1 = (ProcessType)data[ProtocolDefinition.INDEX_PROCESSTYPE];
+            var type2 = (ThreadType)data[ProtocolDefinition.INDEX_THREADTYPE];
+            var length = BitConverter.ToInt32(data, ProtocolDefinition.INDEX_DATALENGTH);
+            if (length <= 0) return null;
+            if (data.Length != HEADER_LENGTH + length) return null;
+            var messageData = new byte[length];
+            Array.Copy(data, HEADER_LENGTH, messageData, 0, length);
+            return new DataProtocol(processID, type1, type2, messageData );
+        }
+
+
+
+    }
+
+
+    /// <summary>
+    /// 检测端口连接协议
+    /// </summary>
+    public class PortStatusProtocol : ProtocolBase
+    {
+        public int Status;
+
+        public PortStatusProtocol(int processID, ProcessType type1, ThreadType type2, int status)
+            : base(processID, type1, type2)
+        {
+            Status = status;
+        }
+
+        public byte[] ToByteArray()
+        {
+
+            var data = new byte[ProtocolDefinition.LENGTH_PROCESSID + ProtocolDefinition.LENGTH_THREADID * 2 + ProtocolDefinition.LENGTH_STATUS];
+            BitConverter.GetBytes(ProcessID).CopyTo(data, ProtocolDefinition.INDEX_PROCESSID);
+            data[ProtocolDefinition.INDEX_PROCESSTYPE] = (byte)ProcessTYPE;
+            data[ProtocolDefinition.INDEX_THREADTYPE] = (byte)ThreadTYPE;
+            BitConverter.GetBytes(Status).CopyTo(data, ProtocolDefinition.INDEX_PORTSTATUS);
+            return data;
+        }
+
+        public static PortStatusProtocol FromByteArray(byte[] data)
+        {
+            var HEADER_LENGTH = ProtocolDefinition.LENGTH_PROCESSID + ProtocolDefinition.LENGTH_THREADID * 2 + ProtocolDefinition.LENGTH_STATUS;
+            if (data.Length < HEADER_LENGTH) return null;
+            var processID = BitConverter.ToInt32(data, ProtocolDefinition.INDEX_PROCESSID);
+            var type1 = (ProcessType)data[ProtocolDefinition.INDEX_PROCESSTYPE];
+            var type2 = (ThreadType)data[ProtocolDefinition.INDEX_THREADTYPE];
+            var length = BitConverter.ToInt32(data, ProtocolDefinition.INDEX_PORTSTATUS);
+            return new PortStatusProtocol(processID, type1, type2, length);
+        }
+
+
+    }
+
+    /// <summary>
+    /// 客户端连接状态
+    /// </summary>
+    public class ClientStatusProtocol : ProtocolBase
+    {
+        public int teamid;
+        public int clientid;
+        public byte loginstatus;
+        public string serverIp;
+
+        public ClientStatusProtocol(int processID, ProcessType type1, ThreadType type2, int _teamid, int _clientid, byte _loginstatus, string _serverIp)
+            : base(processID, type1, type2)
+        {
+            teamid = _teamid;
+            clientid = _clientid;
+            loginstatus = _loginstatus;
+            serverIp = _serverIp;
+        }
+
+        public byte[] ToByteArray()
+        {
+
+            var data = new byte[ProtocolDefinition.LENGTH_PROCESSID + ProtocolDefinition.LENGTH_THREADID * 2 +
+                                sizeof(int) + sizeof(int) + sizeof(byte)+ ProtocolDefinition.LENGTH_SERVERIP];
+            BitConverter.GetBytes(ProcessID).CopyTo(data, ProtocolDefinition.INDEX_PROCESSID);
+            data[ProtocolDefinition.INDEX_PROCESSTYPE] = (byte)ProcessTYPE;
+            data[ProtocolDefinition.INDEX_THREADTYPE] = (byte)ThreadTYPE;
+
+            BitConverter.GetBytes(teamid).CopyTo(data, ProtocolDefinition.INDEX_TEAMID);
+            BitConverter.GetBytes(clientid).CopyTo(data, ProtocolDefinition.INDEX_CLIENTID);
+            data[ProtocolDefinition.INDEX_LOGINSTATUS] = loginstatus;
+
+            System.Text.Encoding.ASCII.GetBytes(serverIp.PadRight(32, '\0')).CopyTo(data, ProtocolDefinition.INDEX_SERVERIP);
+
+            return data;
+        }
+
+        public static ClientStatusProtocol FromByteArray(byte[] data)
+        {
+            var HEADER_LENGTH = ProtocolDefinition.LENGTH_PROCESSID + ProtocolDefinition.LENGTH_THREADID * 2 +
+                       sizeof(int) + sizeof(int) + sizeof(byte) + ProtocolDefinition.LENGTH_SERVERIP;
+            if (data.Length < HEADER_LENGTH) return null;
+            var processID = BitConverter.ToInt32(data, ProtocolDefinition.INDEX_PROCESSID);
+            var type1 = (ProcessType)data[ProtocolDefinition.INDEX_PROCESSTYPE];
+            var type2 = (ThreadType)data[ProtocolDefinition.INDEX_THREADTYPE];
+            var _teamid = BitConverter.ToInt32(data, ProtocolDefinition.INDEX_TEAMID);
+            var _clientid = BitConverter.ToInt32(data, ProtocolDefinition.INDEX_CLIENTID);
+            var _loginstatus = data[ProtocolDefinition.INDEX_LOGINSTATUS];
+            var _serverIp = System.Text.Encoding.ASCII.GetString(data, ProtocolDefinition.INDEX_SERVERIP, ProtocolDefinition.LENGTH_SERVERIP).Trim('\0');
+            return new ClientStatusProtocol(processID, type1, type2, _teamid, _clientid, _loginstatus, _serverIp);
+        }
+
+
+    }
+
+    /// <summary>
+    /// 客户端主动关闭
+    /// </summary>
+    public class ClientCloseProtocol : ProtocolBase
+    {
+
+        public int res1;
+        public int res2;
+        public byte res3;
+        public ClientCloseProtocol(int processID, ProcessType type1, ThreadType type2, int _res1, int _res2, byte _res3)
+            : base(processID, type1, type2)
+        {
+            res1 = _res1;
+            res2 = _res2;
+            res3 = _res3;
+        }
+
+        public byte[] ToByteArray()
+        {
+
+            var data = new byte[ProtocolDefinition.LENGTH_PROCESSID + ProtocolDefinition.LENGTH_THREADID * 2 +
+                                sizeof(int) + sizeof(int)+sizeof(byte)];
+            BitConverter.GetBytes(ProcessID).CopyTo(data, ProtocolDefinition.INDEX_PROCESSID);
+            data[ProtocolDefinition.INDEX_PROCESSTYPE] = (byte)ProcessTYPE;
+            data[ProtocolDefinition.INDEX_THREADTYPE] = (byte)ThreadTYPE;
+            BitConverter.GetBytes(res1).CopyTo(data, ProtocolDefinition.INDEX_data1);
+            BitConverter.GetBytes(res2).CopyTo(data, ProtocolDefinition.INDEX_data2);
+            data[ProtocolDefinition.INDEX_data3] = res3;
+            return data;
+        }
+
+        public static ClientCloseProtocol FromByteArray(byte[] data)
+        {
+            var HEADER_LENGTH = ProtocolDefinition.LENGTH_PROCESSID + ProtocolDefinition.LENGTH_THREADID * 2 +
+                       sizeof(int) + sizeof(int) + sizeof(byte);
+            if (data.Length < HEADER_LENGTH) return null;
+            var processID = BitConverter.ToInt32(data, ProtocolDefinition.INDEX_PROCESSID);
+            var type1 = (ProcessType)data[ProtocolDefinition.INDEX_PROCESSTYPE];
+            var type2 = (ThreadType)data[ProtocolDefinition.INDEX_THREADTYPE];
+            var _res1 = BitConverter.ToInt32(data, ProtocolDefinition.INDEX_data1);
+            var _res2 = BitConverter.ToInt32(data, ProtocolDefinition.INDEX_data2);
+            var _res3 = data[ProtocolDefinition.INDEX_data3];
+            return new ClientCloseProtocol(processID, type1, type2, _res1, _res2, _res3);
+        }
+    }
+
+    /// <summary>
+    /// 标记点识别实时数据
+    /// </summary>
+    public class MarkerInfoProtocol : ProtocolBase
+    {
+        public MarkDetectResult markerInfo;
+        public MarkerInfoProtocol(int processID, ProcessType type1, ThreadType type2, MarkDetectResult info)
+            : base(processID, type1, type2)
+        {
+            markerInfo = info;
+        }
+
+        public byte[] ToByteArray()
+        {
+
+            var data = new byte[ProtocoDefinationVideo.LENGTH_PROCESSID + ProtocoDefinationVideo.LENGTH_THREADID * 2 +
+                                sizeof(float) +sizeof(float) + sizeof(float) + sizeof(float) + 
+                                sizeof(float) + sizeof(float) + sizeof(float) + sizeof(float) * 16 +
+                                sizeof(byte)+sizeof(ushort)+ sizeof(ushort)];
+            BitConverter.GetBytes(ProcessID).CopyTo(data, ProtocoDefinationVideo.INDEX_PROCESSID);
+            data[ProtocoDefinationVideo.INDEX_PROCESSTYPE] = (byte)ProcessTYPE;
+            data[ProtocoDefinationVideo.INDEX_THREADTYPE] = (byte)ThreadTYPE;
+
+            BitConverter.GetBytes(markerInfo.x).CopyTo(data, ProtocoDefinationVideo.INDEX_X);
+            BitConverter.GetBytes(markerInfo.y).CopyTo(data, ProtocoDefinationVideo.INDEX_Y);
+            BitConverter.GetBytes(markerInfo.w).CopyTo(data, ProtocoDefinationVideo.INDEX_W);
+            BitConverter.GetBytes(markerInfo.h).CopyTo(data, ProtocoDefinationVideo.INDEX_H);
+            BitConverter.GetBytes(markerInfo.pitch).CopyTo(data, ProtocoDefinationVideo.INDEX_PITCH);
+            BitConverter.GetBytes(markerInfo.yaw).CopyTo(data, ProtocoDefinationVideo.INDEX_YAW);
+            BitConverter.GetBytes(markerInfo.roll).CopyTo(data, ProtocoDefinationVideo.INDEX_ROLL);
+            for (int i = 0; i < 16; i++)
+                BitConverter.GetBytes(markerInfo.T44_c2m[i]).CopyTo(data, ProtocoDefinationVideo.INDEX_T44_C2M + 4 * i);
+
+            data[ProtocoDefinationVideo.INDEX_COLOR] = markerInfo.color;
+            BitConverter.GetBytes(markerInfo.marker_id).CopyTo(data, ProtocoDefinationVideo.INDEX_MARK_ID);
+            BitConverter.GetBytes(markerInfo.distance).CopyTo(data, ProtocoDefinationVideo.INDEX_MARK_DISTANCE);
+
+            return data;
+        }
+
+        public static MarkerInfoProtocol FromByteArray(byte[] data)
+        {
+            var HEADER_LENGTH = ProtoManager.LENGTH_PROCESSID_VIDEO + ProtoManager.LENGTH_THREADID_VIDEO * 2 +
+                                sizeof(float) + sizeof(float) + sizeof(float) + sizeof(float) +
+                                sizeof(float) + sizeof(float) + sizeof(float) + sizeof(float) * 16 +
+                                sizeof(byte) + sizeof(ushort) + sizeof(ushort);
+            if (data.Length < HEADER_LENGTH) return null;
+            var processID = BitConverter.ToInt32(data, ProtoManager.INDEX_PROCESSID_VIDEO);
+            var type1 = (ProcessType)data[ProtoManager.INDEX_PROCESSTYPE_VIDEO];
+            var type2 = (ThreadType)data[ProtoManager.INDEX_THREADTYPE_VIDEO];
+
+            var markerInfo = new MarkDetectResult();
+
+            markerInfo.x = BitConverter.ToSingle(data, ProtoManager.INDEX_X);
+            markerInfo.y = BitConverter.ToSingle(data, ProtoManager.INDEX_Y);
+            markerInfo.w = BitConverter.ToSingle(data, ProtoManager.INDEX_W);
+            markerInfo.h = BitConverter.ToSingle(data, ProtoManager.INDEX_H);
+            markerInfo.pitch = BitConverter.ToSingle(data, ProtoManager.INDEX_PITCH);
+            markerInfo.yaw = BitConverter.ToSingle(data, ProtoManager.INDEX_YAW);
+            markerInfo.roll = BitConverter.ToSingle(data, ProtoManager.INDEX_ROLL);
+            markerInfo.T44_c2m = new float[16];
+            for (int i = 0; i < 16; i++)
+            {
+                markerInfo.T44_c2m[i] = BitConverter.ToSingle(data, ProtoManager.INDEX_T44_C2M + 4 * i);
+            }
+            markerInfo.color = data[ProtoManager.INDEX_COLOR];
+            markerInfo.marker_id = BitConverter.ToUInt16(data, ProtoManager.INDEX_MARK_ID);
+            markerInfo.distance = BitConverter.ToUInt16(data, ProtoManager.INDEX_MARK_DISTANCE);
+            return new MarkerInfoProtocol(processID, type1, type2, markerInfo);
+        }
+    }
+}
