@@ -32,8 +32,8 @@ public class RobotUDPThread : WorkerThread
         Debuger.Log("RobotUDPThread", "RobotUDPThread Start");
         Debuger.Log(DebugLogEnum.GAMESERVICE, "RobotUDPThread线程ID：" + GetCurrentThreadId());
         var loop = ThreadPool.RobotUDPLoop;
-        loop.AddEvent((int)EventID.SENDROBOTUDPPROTOEVENT, OnSendProto);
-        loop.AddEvent((int)EventID.RESETUDPCLIENTEVENT, OnResetUDPClient);
+        loop.AddEvent((int)EventID.SendRobotUDPProto, OnSendProto);
+        loop.AddEvent((int)EventID.ResetUDPClient, OnResetUDPClient);
         StartListenUDP();
         m_udpEndPoint = new IPEndPoint(IPAddress.Parse("192.168.1.2"), 62102);
 
@@ -64,7 +64,7 @@ public class RobotUDPThread : WorkerThread
             }
             else
             {
-                if (ev.id == (int)EventID.QUITTHREAD)
+                if (ev.id == (int)EventID.QuitThread)
                 {
                     break;
                 }

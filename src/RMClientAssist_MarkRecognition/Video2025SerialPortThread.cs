@@ -9,8 +9,6 @@ using System.Runtime.InteropServices;
 using System.Linq;
 using System.Net.Sockets;
 using System.Management;
-using LibUsbDotNet.DeviceNotify.Info;
-using LibUsbDotNet.Info;
 using LibUsbDotNet;
 
 public class Video2025SerialPortThread : SerialPortThread

@@ -24,13 +24,13 @@ public class TCVersionProtocol : ProtocolBase
 
     public static TCVersionProtocol FromByteArray(byte[] data)
     {
-        var HEADER_LENGTH = ProtoManager.LENGTH_PROCESSID_VIDEO + ProtoManager.LENGTH_THREADID_VIDEO * 2 + 1;
+        var HEADER_LENGTH = ProtocoDefinationVideo.LENGTH_PROCESSID + ProtocoDefinationVideo.LENGTH_THREADID * 2 + 1;
         if (data.Length < HEADER_LENGTH) return null;
 
-        var processID = BitConverter.ToInt32(data, ProtoManager.INDEX_PROCESSID_VIDEO);
-        var type1 = (ProcessType)data[ProtoManager.INDEX_PROCESSTYPE_VIDEO];
-        var type2 = (ThreadType)data[ProtoManager.INDEX_THREADTYPE_VIDEO];
-        var tc_version = data[ProtoManager.INDEX_THREADTYPE_VIDEO + 1];
+        var processID = BitConverter.ToInt32(data, ProtocoDefinationVideo.INDEX_PROCESSID);
+        var type1 = (ProcessType)data[ProtocoDefinationVideo.INDEX_PROCESSTYPE];
+        var type2 = (ThreadType)data[ProtocoDefinationVideo.INDEX_THREADTYPE];
+        var tc_version = data[ProtocoDefinationVideo.INDEX_THREADTYPE + 1];
 
         return new TCVersionProtocol(processID, type1, type2, tc_version);
     }

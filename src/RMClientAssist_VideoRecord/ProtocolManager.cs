@@ -287,32 +287,32 @@ namespace com.clientassist.protocol
 
         public static MarkerInfoProtocol FromByteArray(byte[] data)
         {
-            var HEADER_LENGTH = ProtoManager.LENGTH_PROCESSID_VIDEO + ProtoManager.LENGTH_THREADID_VIDEO * 2 +
+            var HEADER_LENGTH = ProtocoDefinationVideo.LENGTH_PROCESSID + ProtocoDefinationVideo.LENGTH_THREADID * 2 +
                                 sizeof(float) + sizeof(float) + sizeof(float) + sizeof(float) +
                                 sizeof(float) + sizeof(float) + sizeof(float) + sizeof(float) * 16 +
                                 sizeof(byte) + sizeof(ushort) + sizeof(ushort);
             if (data.Length < HEADER_LENGTH) return null;
-            var processID = BitConverter.ToInt32(data, ProtoManager.INDEX_PROCESSID_VIDEO);
-            var type1 = (ProcessType)data[ProtoManager.INDEX_PROCESSTYPE_VIDEO];
-            var type2 = (ThreadType)data[ProtoManager.INDEX_THREADTYPE_VIDEO];
+            var processID = BitConverter.ToInt32(data, ProtocoDefinationVideo.INDEX_PROCESSID);
+            var type1 = (ProcessType)data[ProtocoDefinationVideo.INDEX_PROCESSTYPE];
+            var type2 = (ThreadType)data[ProtocoDefinationVideo.INDEX_THREADTYPE];
 
             var markerInfo = new MarkDetectResult();
 
-            markerInfo.x = BitConverter.ToSingle(data, ProtoManager.INDEX_X);
-            markerInfo.y = BitConverter.ToSingle(data, ProtoManager.INDEX_Y);
-            markerInfo.w = BitConverter.ToSingle(data, ProtoManager.INDEX_W);
-            markerInfo.h = BitConverter.ToSingle(data, ProtoManager.INDEX_H);
-            markerInfo.pitch = BitConverter.ToSingle(data, ProtoManager.INDEX_PITCH);
-            markerInfo.yaw = BitConverter.ToSingle(data, ProtoManager.INDEX_YAW);
-            markerInfo.roll = BitConverter.ToSingle(data, ProtoManager.INDEX_ROLL);
+            markerInfo.x = BitConverter.ToSingle(data, ProtocoDefinationVideo.INDEX_X);
+            markerInfo.y = BitConverter.ToSingle(data, ProtocoDefinationVideo.INDEX_Y);
+            markerInfo.w = BitConverter.ToSingle(data, ProtocoDefinationVideo.INDEX_W);
+            markerInfo.h = BitConverter.ToSingle(data, ProtocoDefinationVideo.INDEX_H);
+            markerInfo.pitch = BitConverter.ToSingle(data, ProtocoDefinationVideo.INDEX_PITCH);
+            markerInfo.yaw = BitConverter.ToSingle(data, ProtocoDefinationVideo.INDEX_YAW);
+            markerInfo.roll = BitConverter.ToSingle(data, ProtocoDefinationVideo.INDEX_ROLL);
             markerInfo.T44_c2m = new float[16];
             for (int i = 0; i < 16; i++)
             {
-                markerInfo.T44_c2m[i] = BitConverter.ToSingle(data, ProtoManager.INDEX_T44_C2M + 4 * i);
+                markerInfo.T44_c2m[i] = BitConverter.ToSingle(data, ProtocoDefinationVideo.INDEX_T44_C2M + 4 * i);
             }
-            markerInfo.color = data[ProtoManager.INDEX_COLOR];
-            markerInfo.marker_id = BitConverter.ToUInt16(data, ProtoManager.INDEX_MARK_ID);
-            markerInfo.distance = BitConverter.ToUInt16(data, ProtoManager.INDEX_MARK_DISTANCE);
+            markerInfo.color = data[ProtocoDefinationVideo.INDEX_COLOR];
+            markerInfo.marker_id = BitConverter.ToUInt16(data, ProtocoDefinationVideo.INDEX_MARK_ID);
+            markerInfo.distance = BitConverter.ToUInt16(data, ProtocoDefinationVideo.INDEX_MARK_DISTANCE);
             return new MarkerInfoProtocol(processID, type1, type2, markerInfo);
         }
     }

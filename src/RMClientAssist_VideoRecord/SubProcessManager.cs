@@ -39,18 +39,18 @@ public class SubProcessStatusProtocol : ProtocolBase
 
     public static SubProcessStatusProtocol FromByteArray(byte[] data)
     {
-        var HEADER_LENGTH = ProtoManager.LENGTH_PROCESSID_VIDEO + ProtoManager.LENGTH_THREADID_VIDEO * 2 +
+        var HEADER_LENGTH = ProtocoDefinationVideo.LENGTH_PROCESSID + ProtocoDefinationVideo.LENGTH_THREADID * 2 +
                         ProtocoDefinationVideo.LENGTH_RCSTATUS + ProtocoDefinationVideo.LENGTH_YCSTATUS +
                         ProtocoDefinationVideo.LENGTH_VIDEOSTATUS + ProtocoDefinationVideo.LENGTH_MARKERSTATUS;
         if (data.Length < HEADER_LENGTH) return null;
        
-        var processID = BitConverter.ToInt32(data, ProtoManager.INDEX_PROCESSID_VIDEO);
-        var type1 = (ProcessType)data[ProtoManager.INDEX_PROCESSTYPE_VIDEO];
-        var type2 = (ThreadType)data[ProtoManager.INDEX_THREADTYPE_VIDEO];
-        var rcStatus = data[ProtoManager.INDEX_RCSTATUS];
-        var ycStatus = data[ProtoManager.INDEX_YCSTATUS];
-        var videoStatus = data[ProtoManager.INDEX_VIDEOSTATUS];
-        var markerStatus = data[ProtoManager.INDEX_MARKERSTATUS];
+        var processID = BitConverter.ToInt32(data, ProtocoDefinationVideo.INDEX_PROCESSID);
+        var type1 = (ProcessType)data[ProtocoDefinationVideo.INDEX_PROCESSTYPE];
+        var type2 = (ThreadType)data[ProtocoDefinationVideo.INDEX_THREADTYPE];
+        var rcStatus = data[ProtocoDefinationVideo.INDEX_RCSTATUS];
+        var ycStatus = data[ProtocoDefinationVideo.INDEX_YCSTATUS];
+        var videoStatus = data[ProtocoDefinationVideo.INDEX_VIDEOSTATUS];
+        var markerStatus = data[ProtocoDefinationVideo.INDEX_MARKERSTATUS];
         return new SubProcessStatusProtocol(processID, type1, type2, rcStatus, ycStatus, videoStatus, markerStatus);
     }
 }

@@ -22,9 +22,9 @@ public class ProtoV3Header
     public byte flag;
     public UInt16 datalen;
     public UInt16 seqnum;
-    public robot_property_t robot;
-    public module_propert_t receiver;
-    public module_propert_t sender;
+    public T_ROBOT robot;
+    public T_MODULE receiver;
+    public T_MODULE sender;
     public UInt16 protoid;
     public byte crc8;
 }

@@ -22,8 +22,8 @@ public class RCSerialThread : SerialPortThread
         Debuger.Log(DebugLogEnum.GAMESERVICE, "rc Serial Port Start");
         Debuger.Log(DebugLogEnum.GAMESERVICE, "RCSerialPortThread线程ID：" + GetCurrentThreadId());
 
-        m_loop.AddEvent((int)EventType.RCSerial, OnRCSerialData);
-        m_loop.AddEvent((int)EventType.TimerTick, OnTimerTick);
+        m_loop.AddEvent((int)EventID.RCSerialData, OnRCSerialData);
+        m_loop.AddEvent((int)EventID.TimerTick, OnTimerTick);
 
         BaseEvent ev = null;
         Random random = new Random((int)DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
@@ -43,7 +43,7 @@ public class RCSerialThread : SerialPortThread
                     {
                         break;
                     }
-                    if (ev.id == (int)EventType.Quit)
+                    if (ev.id == (int)EventID.QuitThread)
                     {
                         OnQuitThread();
                         isExitThread = true;

@@ -41,8 +41,8 @@ public class RedundancyThread : WorkerThread
 
         // frame thread event
         EventLoop loop = ThreadPool.RedundancyLoop;
-        loop.AddEvent((int)EventType.RedunCCS2PcData, OnRedundancyUpLink);
-        loop.AddEvent((int)EventType.DownlinkToRedun, OnRedundancyDownLink);
+        loop.AddEvent((int)EventID.RedundancyUpLink, OnRedundancyUpLink);
+        loop.AddEvent((int)EventID.RedundancyDownLink, OnRedundancyDownLink);
 
         //冗余部分初始化
         desc = RmProtoOptimizer.rm_proto_optim_encode_init();
@@ -131,7 +131,7 @@ public class RedundancyThread : WorkerThread
                 }
                 else
                 {
-                    if (ev.id == (int)EventType.Quit)
+                    if (ev.id == (int)EventID.QuitThread)
                     {
                         break;
                     }
