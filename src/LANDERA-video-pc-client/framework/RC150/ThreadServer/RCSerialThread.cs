@@ -130,6 +130,7 @@ public class RCSerialThread : SerialPortThread
         }
         if (synTimeSpan.TotalMilliseconds > 100) //每100ms发送一次
         {
+            m_synTime = curTime;
             var sentdata = new byte[1] { isSent };
             RMClientAssist.App.SendData(ProcessType.RemoteSerialPort, ThreadType.RemoteControl, ProtocolType.RThreadIsSent, sentdata);//测试需要用
         }
