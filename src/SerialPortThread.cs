@@ -218,6 +218,7 @@ public class SerialPortThread : WorkerThread
 
                 lock (m_lockCurPort)  m_curPort = newPort;
 
+                m_isConnected = true;
                 // 在确认端口有效后再初始化端口的各项参数
                 InitPort();
 
@@ -230,7 +231,6 @@ public class SerialPortThread : WorkerThread
                 _writeThread = new System.Threading.Thread(WriteThreadProc) { IsBackground = true, Name = threadName + "_write" };
                 _writeThread.Start();
 
-                m_isConnected = true;
                 curPortName = newPort.PortName;
 
                 Debuger.Log(DebugLogEnum.GAMESERVICE, "打开" + threadName + "串口成功");
