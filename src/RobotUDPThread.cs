@@ -35,7 +35,7 @@ public class RobotUDPThread : WorkerThread
         loop.AddEvent((int)EventID.SendRobotUDPProto, OnSendProto);
         loop.AddEvent((int)EventID.ResetUDPClient, OnResetUDPClient);
         StartListenUDP();
-        m_udpEndPoint = new IPEndPoint(IPAddress.Parse("192.168.1.2"), 62102);
+        m_udpEndPoint = new IPEndPoint(IPAddress.Parse(Environment.GetEnvironmentVariable("RMCA_ROBOT_IP") ?? "192.168.1.2"), int.Parse(Environment.GetEnvironmentVariable("RMCA_ROBOT_PORT") ?? "62102"));
 
         while (true)
         {
@@ -157,7 +157,8 @@ public class RobotUDPThread : WorkerThread
             const uint IOC_IN = 0x80000000;
             const uint IOC_VENDOR = 0x18000000;
             uint SIO_UDP_CONNRESET2 = IOC_IN | IOC_VENDOR | 12;
-            m_udpclient.Client.IOControl((int)SIO_UDP_CONNRESET2, new byte[] { Convert.ToByte(false) }, null);
+            if (OperatingSystem.IsWindows())
+                m_udpclient.Client.IOControl((int)SIO_UDP_CONNRESET2, new byte[] { Convert.ToByte(false) }, null);
             Debuger.Log("RobotUDPThread", "RobotUDPThread Udp Ready");
         }
         catch (System.Exception ex)
