@@ -21,6 +21,11 @@ public class Video2025SerialPortThread : SerialPortThread
 
     private uint request_i_frame_count = 0;
 
+    // 交给 dll 的回调要一直被引用，防止被回收
+    private static readonly RC150.LogOutputDelegate sm_logFunc = logFunc;
+    private static readonly RC150.RequestIFrameDelegate sm_requestIFrame = RequestIFrameByDLL;
+    private static readonly RC150.RequestCancelIFrameDelegate sm_requestCancelIFrame = RequestCancelIFrameByDLL;
+
     public Video2025SerialPortThread(EventLoop loop)
         : base(loop)
     {
@@ -64,9 +69,9 @@ public class Video2025SerialPortThread : SerialPortThread
         m_loop.AddEvent(116, new Action<VideoStreamControlEvent>(OnVideoStreamControl));
 
         ReadSoftDecodeConfig();
-        RC150.RegisterLogOutput(logFunc);
-        RC150.RegisterRequestIFrame(RequestIFrameByDLL);
-        RC150.RegisterRequestCancelIFrame(RequestCancelIFrameByDLL);
+        RC150.RegisterLogOutput(sm_logFunc);
+        RC150.RegisterRequestIFrame(sm_requestIFrame);
+        RC150.RegisterRequestCancelIFrame(sm_requestCancelIFrame);
         
         // 初始化解码模块
         int retInit = RC150.RC150Init();

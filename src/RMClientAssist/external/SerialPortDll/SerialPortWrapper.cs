@@ -34,9 +34,12 @@ public class SerialPortWrapper
     [DllImport("SerialPortDll")]
     public static extern void RegisterLogOutput(LogOutputDelegate logFunc);
 
+    // 交给 dll 的回调要一直被引用，防止被回收
+    private static readonly LogOutputDelegate sm_logFunc = logFunc;
+
     public static void SerialPortLogRegister()
     {
-        RegisterLogOutput(logFunc);
+        RegisterLogOutput(sm_logFunc);
     }
 
     public static int logFunc(SerialPortWrapper.eLogType logtype, string log)

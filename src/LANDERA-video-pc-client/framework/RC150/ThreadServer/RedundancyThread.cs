@@ -13,6 +13,8 @@ public class RedundancyThread : WorkerThread
     private static IntPtr buf_encode;
     private static byte[] buf_output;
     private static byte[] buf_encode_output;
+    // 交给 dll 的回调要一直被引用，防止被回收
+    private static readonly RmProtoOptimizer.Output_INFO sm_logOut = rmproto_log_out;
 
     private System.IO.FileStream stream;
     private System.IO.BinaryWriter writer1;
@@ -46,7 +48,7 @@ public class RedundancyThread : WorkerThread
 
         //冗余部分初始化
         desc = RmProtoOptimizer.rm_proto_optim_encode_init();
-        RmProtoOptimizer.Regist_Log_Outpu_INFO(rmproto_log_out);
+        RmProtoOptimizer.Regist_Log_Outpu_INFO(sm_logOut);
         buf = Marshal.AllocHGlobal(500 * Marshal.SizeOf(typeof(byte)));
         buf_encode = Marshal.AllocHGlobal(500 * Marshal.SizeOf(typeof(byte)));
 
@@ -80,7 +82,7 @@ public class RedundancyThread : WorkerThread
                         if (GetCMDID(buf_output) == 777)
                         {
                             CCS2025ReverseLinkDataEvent frameEvent = new CCS2025ReverseLinkDataEvent();
-                            frameEvent.data = buf_output;
+                            frameEvent.data = GetSubData(buf_output, recvlen);
                             ThreadPool.CCSPortLoop.PostEvent(frameEvent);
                             DataManager.Instance.tc2pc += 1;
                         }
@@ -170,7 +172,7 @@ public class RedundancyThread : WorkerThread
         {
             return 0;
         }
-        return (UInt16)((data[5] << 8) | data[6]);
+        return (UInt16)(data[5] | (data[6] << 8));
     }
 
     // 上行数据冗余处理
