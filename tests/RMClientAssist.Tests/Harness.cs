@@ -46,10 +46,10 @@ public sealed class ProgramRun : IDisposable
         get { lock (m_log) return string.Join("\n", m_log); }
     }
 
-    public bool WaitLog(string text, int timeoutMs = 5000)
+    public bool WaitLog(string text, int timeoutMs = 5000, int count = 1)
     {
         var deadline = DateTime.Now.AddMilliseconds(timeoutMs);
-        while (!Log.Contains(text))
+        while (Log.Split(text).Length <= count)
         {
             if (DateTime.Now > deadline)
                 return false;
@@ -126,6 +126,7 @@ public sealed class ProgramRun : IDisposable
             Process.Kill(true);
         Process?.WaitForExit();
         Client.Dispose();
+        File.WriteAllText("/tmp/rmca-" + Process?.Id + ".log", Log);
         try { Directory.Delete(Dir, true); } catch (IOException) { }
     }
 }
