@@ -39,6 +39,7 @@ public sealed class ProgramRun : IDisposable
         Process.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (m_log) m_log.Add(e.Data); };
         Process.BeginOutputReadLine();
         Process.BeginErrorReadLine();
+        WaitLog("listen port " + m_listenPort, 10000);
     }
 
     public string Log
