@@ -127,7 +127,6 @@ public sealed class ProgramRun : IDisposable
             Process.Kill(true);
         Process?.WaitForExit();
         Client.Dispose();
-        File.WriteAllText("/tmp/rmca-" + Process?.Id + ".log", Log);
         try { Directory.Delete(Dir, true); } catch (IOException) { }
     }
 }
