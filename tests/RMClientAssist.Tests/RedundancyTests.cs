@@ -114,11 +114,23 @@ public class RedundancyTests
         var performance = run.Receive(m => m.Type == (ushort)ProtocolType.PerformanceSystem && m.Value[6] == 1);
         Assert.Equal(ThreadType.CustomController, S1_PerformanceSystemProtocol.FromByteArray(performance.Value).ThreadTYPE);
 
+        // a referee 0x0309 frame as the transmitter's 0x62 body comes out of the controller unchanged
+        var reverse = Frames.Referee(0x0309, Frames.Filled(30, 0x39));
+        transmitter.Write(Frames.V1(9, 0x62, reverse));
+        Assert.Equal(reverse, ccs.ReadBytes(reverse.Length));
+        // the controller's bytes go towards the robot, encoded on the transmitter link
         ccs.Write(Encoding.ASCII.GetBytes("from-ccs"));
         var frames = ReadCustomData(transmitter, 1500);
         Assert.Equal("from-ccs", Encoding.ASCII.GetString(frames.First().packets.Single()));
-        var speed = SerialPortDataSpeed.FromByteArray(run.Receive(m => m.Type == (ushort)ProtocolType.SerialPortDataSpeed).Value);
-        Assert.Equal(8, speed.ccs2pc);
+        // counted per second: added up over the seconds until all are in
+        int tc2pc = 0, pc2ccs = 0, ccs2pc = 0;
+        run.Receive(m =>
+        {
+            var speed = m.Type == (ushort)ProtocolType.SerialPortDataSpeed ? SerialPortDataSpeed.FromByteArray(m.Value) : null;
+            (tc2pc, pc2ccs, ccs2pc) = (tc2pc + (speed?.tc2pc ?? 0), pc2ccs + (speed?.pc2ccs ?? 0), ccs2pc + (speed?.ccs2pc ?? 0));
+            return tc2pc >= 1 && pc2ccs >= 39 && ccs2pc >= 8;
+        });
+        Assert.Equal((1, 39, 8), (tc2pc, pc2ccs, ccs2pc));
 
         ccs.Dispose();
         Assert.NotNull(run.Receive(m => m.Type == (ushort)ProtocolType.PerformanceSystem && m.Value[6] == 0));
