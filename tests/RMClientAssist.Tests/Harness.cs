@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
+using System.Text;
 
 namespace RMClientAssist.Tests;
 
@@ -199,6 +200,12 @@ public sealed class Pty : IDisposable
         var got = ReadUntil(b => b.Count >= count, timeoutMs).Take(count).ToArray();
         m_pending.RemoveRange(0, got.Length);
         return got;
+    }
+
+    // Whether these bytes arrive in a row, with other writes (a periodic query, a repeat) around them.
+    public bool Receives(string text, int timeoutMs = 5000)
+    {
+        return Encoding.Latin1.GetString(ReadUntil(b => Encoding.Latin1.GetString(b.ToArray()).Contains(text), timeoutMs).ToArray()).Contains(text);
     }
 
     // The next v1 frame the program wrote that matches; frames before it are passed over.

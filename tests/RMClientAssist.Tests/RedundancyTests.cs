@@ -159,6 +159,6 @@ public class RedundancyTests
         Assert.Equal("vtm-reply", Encoding.ASCII.GetString(CodecPackets(Frames.Body(down)).Single()));
 
         run.SendData(ThreadType.VideoPort, Encoding.ASCII.GetBytes("to-vtm"));
-        Assert.Equal("to-vtm", Encoding.ASCII.GetString(vtm.ReadBytes(6)));
+        Assert.True(vtm.Receives("to-vtm"));
     }
 }

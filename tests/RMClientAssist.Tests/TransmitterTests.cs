@@ -41,7 +41,7 @@ public class TransmitterTests
 
             // client -> device as given
             run.SendData(ThreadType.Video2025Port, Encoding.ASCII.GetBytes("to-device"));
-            Assert.Equal("to-device", Encoding.ASCII.GetString(device.ReadBytes(9)));
+            Assert.True(device.Receives("to-device"));
 
             // the robot's IP goes to the decoder's UDP target; a stopped stream has none
             run.SendData(ThreadType.Video2025Port, Encoding.ASCII.GetBytes("127.0.0.9"), ProtocolType.RobotMqttClientIP);
