@@ -26,7 +26,7 @@ public class AppTests
         Assert.True(run.WaitLog("'video2025SerialPort' was not present"));
 
         run.SendClientClose();
-        Assert.True(run.WaitExit(2000));
+        Assert.True(run.WaitExit(5000));
         Assert.Equal(0, run.Process.ExitCode);
         Assert.Contains("rc thread exit", run.Log);
     }

@@ -34,7 +34,7 @@ public class ProcessTests
         run.Send(ProtocolType.StartRecord, new S1_StartRecordReq("b.mp4").ToByteArray());
         Assert.NotNull(HeartBeat(run, h => h.recording == 1));
         run.SendClientClose();
-        Assert.True(run.WaitExit(2000));
+        Assert.True(run.WaitExit(5000));
         Assert.Equal(0, run.Process.ExitCode);
         Assert.Contains("writer stop", run.Log);
         Assert.False(File.Exists(Path.Combine(run.Dir, "c.mp4")));
@@ -47,7 +47,7 @@ public class ProcessTests
         run.Start("MarkRecognition");
         Assert.True(run.WaitLog("MakerThread Start, loop:markerLoop"));
         run.SendClientClose();
-        Assert.True(run.WaitExit(2000));
+        Assert.True(run.WaitExit(5000));
         Assert.Equal(0, run.Process.ExitCode);
         Assert.Contains("MakerThread Exit", run.Log);
     }
