@@ -30,15 +30,17 @@ public class AsyncFolderSizeMonitor
                 try
                 {
                     DeleteOldestFiles();
-                    await Task.Delay(CHECK_INTERVAL, token);
-                }
-                catch (OperationCanceledException)
-                {
                 }
                 catch (Exception ex)
                 {
                     Debuger.Warning(DebugLogEnum.GAMESERVICE, "检查文件夹大小失败:" + ex.Message);
-                    await Task.Delay(CHECK_INTERVAL);
+                }
+                try
+                {
+                    await Task.Delay(CHECK_INTERVAL, token);
+                }
+                catch (OperationCanceledException)
+                {
                 }
             }
         });
