@@ -335,6 +335,7 @@ public class RC150USBThread
             catch (Exception ex)
             {
                 Debuger.Error(DebugLogEnum.GAMESERVICE, string.Format("往dll传递数据异常:{0}", ex));
+                break;
             }
         }
     }
