@@ -337,6 +337,7 @@ public class Video2025SerialPortThread : SerialPortThread
             {
                 return;
             }
+            Array.Resize(ref buffer, readLen);
 
             // 转发原始数据
             RMClientAssist.App.SendData(ProcessType.SerialPort, m_threadtype, buffer);
