@@ -327,6 +327,7 @@ public class SerialPortThread : WorkerThread
 
             if (bytesRead == 0)
                 return;
+            Array.Resize(ref buffer, bytesRead);
 
             RMClientAssist.App.SendData(ProcessType.SerialPort, m_threadtype, buffer);
         }

@@ -118,6 +118,7 @@ public class VideoSerialPortThread : SerialPortThread
             var count = m_curPort.Read(cache, 0, 10000);
             if (count == 0)
                 return;
+            Array.Resize(ref cache, count);
             RMClientAssist.App.SendData(ProcessType.SerialPort, m_threadtype, cache);
             // 将接收到的数据添加到缓冲区
             AppendToCache(cache, count);
