@@ -60,13 +60,13 @@ public class Video2025SerialPortThread : SerialPortThread
         Debuger.Log(DebugLogEnum.GAMESERVICE, "video 2025 Serial Port Start");
 
         Debuger.Log(DebugLogEnum.GAMESERVICE, "Video2025 SerialPortThread线程ID：" + GetCurrentThreadId().ToString());
-        m_loop.AddEvent(102, new Action<Video2025SerialDataEvent>(OnVideo2025SerialData));
-        m_loop.AddEvent(106, new Action<VideoSendSerialProtoEvent>(OnVideoSendSerialProto));
-        m_loop.AddEvent(112, new Action<RequestIFrameEvent>(OnRequestIFrameEvent));
-        m_loop.AddEvent(1, new Action<TimerTickEvent>(OnTimerTick));
-        m_loop.AddEvent(114, new Action<TCDecodeTypeEvent>(OnTCDecodeType));
-        m_loop.AddEvent(115, new Action<RobotMqttClientIPEvent>(OnRobotMqttClientIP));
-        m_loop.AddEvent(116, new Action<VideoStreamControlEvent>(OnVideoStreamControl));
+        m_loop.AddEvent((int)EventID.Video2025SerialData, new Action<Video2025SerialDataEvent>(OnVideo2025SerialData));
+        m_loop.AddEvent((int)EventID.VideoSendSerialProto, new Action<VideoSendSerialProtoEvent>(OnVideoSendSerialProto));
+        m_loop.AddEvent((int)EventID.RequestIFrame, new Action<RequestIFrameEvent>(OnRequestIFrameEvent));
+        m_loop.AddEvent((int)EventID.TimerTick, new Action<TimerTickEvent>(OnTimerTick));
+        m_loop.AddEvent((int)EventID.TCDecodeType, new Action<TCDecodeTypeEvent>(OnTCDecodeType));
+        m_loop.AddEvent((int)EventID.RobotMqttClientIP, new Action<RobotMqttClientIPEvent>(OnRobotMqttClientIP));
+        m_loop.AddEvent((int)EventID.VideoStreamControl, new Action<VideoStreamControlEvent>(OnVideoStreamControl));
 
         ReadSoftDecodeConfig();
         RC150.RegisterLogOutput(sm_logFunc);
@@ -135,7 +135,7 @@ public class Video2025SerialPortThread : SerialPortThread
                     }
                     else
                     {
-                        if (ev.id == 1000)
+                        if (ev.id == (int)EventID.QuitThread)
                         {
                             OnQuitThread();
                             exit = false;
@@ -272,17 +272,17 @@ public class Video2025SerialPortThread : SerialPortThread
         head.sof.flag = 0x55;
         head.sof.v1 = new BRIREREL_PRO_VER_LEN_T();
         head.sof.v1.Length = (ushort)nProtoLen;
-        head.sof.v1.Version = 0x1;
+        head.sof.v1.Version = (byte)BRIREREL_PRO_VERSION.Version1;
         head.receiver = new BRIREREL_PRO_MOUDLE_T();
         head.receiver.Moudle_Type = (byte)recv_type;
         head.receiver.Moudle_Id = (byte)recv_id;
         head.sender = new BRIREREL_PRO_MOUDLE_T();
-        head.sender.Moudle_Type = (byte)10;
-        head.sender.Moudle_Id = (byte)5;
+        head.sender.Moudle_Type = (byte)ProcessType.AssistSdk;
+        head.sender.Moudle_Id = (byte)ThreadType.VideoPort;
         head.cmd_type = new BRIREREL_PRO_CMD_TYPE_T();
-        head.cmd_type.Cmd_Type = (byte)0x0;
-        head.cmd_type.Cmd_Ack = (byte)0x2;
-        head.cmd_type.Encrypt_Type = (byte)0x0;
+        head.cmd_type.Cmd_Type = (byte)BRIREREL_PRO_CMD_TYPE.PRO_NO_ACK;
+        head.cmd_type.Cmd_Ack = (byte)BRIREREL_PRO_ACK_TYPE.PRO_ACK_UNREQUIRED;
+        head.cmd_type.Encrypt_Type = (byte)BRIREREL_PRO_ENCRYPT_TYPE.PRO_NO_ENCRPT;
         head.cmd_set_id = new BRIREREL_PRO_CMD_T();
         head.cmd_set_id.Cmd_Set = cmd_set;
         head.cmd_set_id.Cmd_Id = cmdid;
@@ -500,7 +500,7 @@ public class Video2025SerialPortThread : SerialPortThread
 
                                 TTLVMessage message = new TTLVMessage
                                 {
-                                    Type = 20, // 工程意外数据
+                                    Type = (ushort)ProtocolType.RccAimpoint, // 工程意外数据
                                     Timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
                                     Length = ban_point_data.Length,
                                     Value = ban_point_data

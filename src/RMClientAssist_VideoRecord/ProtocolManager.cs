@@ -176,7 +176,7 @@ namespace com.clientassist.protocol
             BitConverter.GetBytes(clientid).CopyTo(data, ProtocolDefinition.INDEX_CLIENTID);
             data[ProtocolDefinition.INDEX_LOGINSTATUS] = loginstatus;
 
-            System.Text.Encoding.ASCII.GetBytes(serverIp.PadRight(32, '\0')).CopyTo(data, ProtocolDefinition.INDEX_SERVERIP);
+            System.Text.Encoding.ASCII.GetBytes(serverIp.PadRight(ProtocolDefinition.LENGTH_SERVERIP, '\0')).CopyTo(data, ProtocolDefinition.INDEX_SERVERIP);
 
             return data;
         }

@@ -110,7 +110,6 @@ public enum BRIREREL_PRO_CMD_TYPE
     PRO_NO_ACK = 0,
 }
 
-// Video2025SerialPortThread 在同一位置写 2
 public enum BRIREREL_PRO_ACK_TYPE
 {
     PRO_ACK_UNREQUIRED = 2,

@@ -78,7 +78,7 @@ public class RC150USBThread
                     }
                     continue;
                 }
-                else if ((int)ec == -16371)
+                else if (ec == ErrorCode.IoTimedOut)
                 {
                     Debuger.Log(DebugLogEnum.GAMESERVICE, "读取数据超时");
                     continue;

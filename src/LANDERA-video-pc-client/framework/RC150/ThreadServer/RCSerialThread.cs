@@ -104,7 +104,7 @@ public class RCSerialThread : SerialPortThread
 
             TTLVMessage ttlvMessage = new TTLVMessage
             {
-                Type = 0,
+                Type = (int)ProtocolType.Heartbeat,
                 Timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
                 Length = protoheartbeat.Length,
                 Value = protoheartbeat
