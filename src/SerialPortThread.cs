@@ -388,9 +388,9 @@ public class SerialPortThread : WorkerThread
                 if (!_writeQueue.TryTake(out package, 200))
                 {
                     // 队列空且端口已不存在，退出线程
-                    SerialPort pp;
-                    lock (m_lockCurPort) { pp = m_curPort; }
-                    if (pp == null) break;
+                    SerialPort curPort;
+                    lock (m_lockCurPort) { curPort = m_curPort; }
+                    if (curPort == null) break;
                     continue;
                 }
             }

@@ -90,25 +90,25 @@ public class ThreadPool
 
     public void InitSeriralThread()
     {
-        var ev = CreateEventLoop("redundancLoop");
-        ev.name = "redundancLoop";
-        m_redundancPortThread = new RedundancyThread(ev);
+        var redundancyLoop = CreateEventLoop("redundancLoop");
+        redundancyLoop.name = "redundancLoop";
+        m_redundancPortThread = new RedundancyThread(redundancyLoop);
 
-        var ev9 = CreateEventLoop("robotUDPLoop");
-        ev9.name = "robotUDPLoop";
-        m_robotUDPThread = new RobotUDPThread(ev9);
+        var robotUDPLoop = CreateEventLoop("robotUDPLoop");
+        robotUDPLoop.name = "robotUDPLoop";
+        m_robotUDPThread = new RobotUDPThread(robotUDPLoop);
 
-        var ev9_1 = CreateEventLoop("videoSerialPort");
-        ev9_1.name = "videoSerialPort";
-        this.m_videoSerialThread = new VideoSerialPortThread(ev9_1);
+        var videoLoop = CreateEventLoop("videoSerialPort");
+        videoLoop.name = "videoSerialPort";
+        this.m_videoSerialThread = new VideoSerialPortThread(videoLoop);
 
-        var ev9_2 = CreateEventLoop("video2025SerialPort");
-        ev9_2.name = "video2025SerialPort";
-        this.m_video2025SerialThread = new Video2025SerialPortThread(ev9_2);
+        var video2025Loop = CreateEventLoop("video2025SerialPort");
+        video2025Loop.name = "video2025SerialPort";
+        this.m_video2025SerialThread = new Video2025SerialPortThread(video2025Loop);
 
-        var ev10 = CreateEventLoop("ccSerialPort");
-        ev10.name = "ccsSerialPort";
-        m_ccSerialThread = new CCSerialThread(ev10);
+        var ccsLoop = CreateEventLoop("ccSerialPort");
+        ccsLoop.name = "ccsSerialPort";
+        m_ccSerialThread = new CCSerialThread(ccsLoop);
     }
 
     void InitRemoteSerialPortThread()

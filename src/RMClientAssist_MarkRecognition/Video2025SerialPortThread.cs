@@ -119,9 +119,9 @@ public class Video2025SerialPortThread : SerialPortThread
         }
 
         BaseEvent ev = null;
-        bool exit = true;
+        bool running = true;
 
-        while (exit)
+        while (running)
         {
             try
             {
@@ -138,7 +138,7 @@ public class Video2025SerialPortThread : SerialPortThread
                         if (ev.id == (int)EventID.QuitThread)
                         {
                             OnQuitThread();
-                            exit = false;
+                            running = false;
                             break;
                         }
                         m_loop.SendEvent(ev);

@@ -6,7 +6,7 @@ namespace RMClientAssist_MarkRecognition;
 public class TCVersionProtocol : ProtocolBase
 {
     public byte tc_version;
-    public TCVersionProtocol(int processID, ProcessType type1, ThreadType type2, byte _tc_version) : base(processID, type1, type2)
+    public TCVersionProtocol(int processID, ProcessType processType, ThreadType threadType, byte _tc_version) : base(processID, processType, threadType)
     {
         tc_version = _tc_version;
     }
@@ -28,11 +28,11 @@ public class TCVersionProtocol : ProtocolBase
         if (data.Length < HEADER_LENGTH) return null;
 
         var processID = BitConverter.ToInt32(data, ProtocoDefinationVideo.INDEX_PROCESSID);
-        var type1 = (ProcessType)data[ProtocoDefinationVideo.INDEX_PROCESSTYPE];
-        var type2 = (ThreadType)data[ProtocoDefinationVideo.INDEX_THREADTYPE];
+        var processType = (ProcessType)data[ProtocoDefinationVideo.INDEX_PROCESSTYPE];
+        var threadType = (ThreadType)data[ProtocoDefinationVideo.INDEX_THREADTYPE];
         var tc_version = data[ProtocoDefinationVideo.INDEX_THREADTYPE + 1];
 
-        return new TCVersionProtocol(processID, type1, type2, tc_version);
+        return new TCVersionProtocol(processID, processType, threadType, tc_version);
     }
 }
 
@@ -47,10 +47,10 @@ public class SerialPortDataSpeed : ProtocolBase
     public UInt16 pc2rc;
     public byte ccs2pc_error;
 
-    public SerialPortDataSpeed(int processID, ProcessType type1, ThreadType type2, 
+    public SerialPortDataSpeed(int processID, ProcessType processType, ThreadType threadType, 
         UInt16 _tc2pc,UInt16 _pc2tc, UInt16 _ccs2pc, UInt16 _pc2ccs, UInt16 _rc2pc,
         UInt16 _pc2rc, byte _ccs2pc_error)
-        : base(processID, type1, type2)
+        : base(processID, processType, threadType)
     {
         tc2pc = _tc2pc;
         pc2tc = _pc2tc;
@@ -88,8 +88,8 @@ public class SerialPortDataSpeed : ProtocolBase
             return null;
  
         var processID = BitConverter.ToInt32(data, ProtocoDefinationVideo.INDEX_PROCESSID);
-        var type1 = (ProcessType)data[ProtocoDefinationVideo.INDEX_PROCESSTYPE];
-        var type2 = (ThreadType)data[ProtocoDefinationVideo.INDEX_THREADTYPE];
+        var processType = (ProcessType)data[ProtocoDefinationVideo.INDEX_PROCESSTYPE];
+        var threadType = (ThreadType)data[ProtocoDefinationVideo.INDEX_THREADTYPE];
 
         var tc2pc = BitConverter.ToUInt16(data, ProtocoDefinationVideo.INDEX_MONITOR_TC2PC);
         var pc2tc = BitConverter.ToUInt16(data, ProtocoDefinationVideo.INDEX_MONITOR_PC2TC);
@@ -99,6 +99,6 @@ public class SerialPortDataSpeed : ProtocolBase
         var pc2rc = BitConverter.ToUInt16(data, ProtocoDefinationVideo.INDEX_MONITOR_PC2RC);
 
         var error = data[ProtocoDefinationVideo.INDEX_MONITOR_CCS2PC_ERROR];
-        return new SerialPortDataSpeed(processID, type1, type2, tc2pc, pc2tc, ccs2pc, pc2ccs, rc2pc, pc2rc, error);
+        return new SerialPortDataSpeed(processID, processType, threadType, tc2pc, pc2tc, ccs2pc, pc2ccs, rc2pc, pc2rc, error);
     }
 }

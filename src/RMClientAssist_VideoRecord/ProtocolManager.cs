@@ -28,8 +28,8 @@ namespace com.clientassist.protocol
     public class HeartbeatProtocol : ProtocolBase
     {
 
-        public HeartbeatProtocol(int processID, ProcessType type1, ThreadType type2)
-            : base(processID, type1, type2)
+        public HeartbeatProtocol(int processID, ProcessType processType, ThreadType threadType)
+            : base(processID, processType, threadType)
         {
 
         }
@@ -48,9 +48,9 @@ namespace com.clientassist.protocol
         {
             if (data.Length != ProtocolDefinition.LENGTH_PROCESSID + ProtocolDefinition.LENGTH_THREADID * 2) return null;
             var processID = BitConverter.ToInt32(data, ProtocolDefinition.INDEX_PROCESSID);
-            var type1 = (ProcessType)data[ProtocolDefinition.INDEX_PROCESSTYPE];
-            var type2 = (ThreadType)data[ProtocolDefinition.INDEX_THREADTYPE];
-            return new HeartbeatProtocol( processID, type1,type2 );
+            var processType = (ProcessType)data[ProtocolDefinition.INDEX_PROCESSTYPE];
+            var threadType = (ThreadType)data[ProtocolDefinition.INDEX_THREADTYPE];
+            return new HeartbeatProtocol( processID, processType,threadType );
         }
     
 
@@ -65,8 +65,8 @@ namespace com.clientassist.protocol
         public int DatasLength { get; }
         public byte[] Datas { get; }
 
-        public DataProtocol(int processID, ProcessType type1, ThreadType type2, byte[] datas)
-            : base(processID, type1, type2)
+        public DataProtocol(int processID, ProcessType processType, ThreadType threadType, byte[] datas)
+            : base(processID, processType, threadType)
         {
             Datas = datas;
             DatasLength = datas.Length;
@@ -91,14 +91,14 @@ namespace com.clientassist.protocol
             if (data.Length < HEADER_LENGTH) return null;
 
             var processID = BitConverter.ToInt32(data, ProtocolDefinition.INDEX_PROCESSID);
-            var type1 = (ProcessType)data[ProtocolDefinition.INDEX_PROCESSTYPE];
-            var type2 = (ThreadType)data[ProtocolDefinition.INDEX_THREADTYPE];
+            var processType = (ProcessType)data[ProtocolDefinition.INDEX_PROCESSTYPE];
+            var threadType = (ThreadType)data[ProtocolDefinition.INDEX_THREADTYPE];
             var length = BitConverter.ToInt32(data, ProtocolDefinition.INDEX_DATALENGTH);
             if (length <= 0) return null;
             if (data.Length != HEADER_LENGTH + length) return null;
             var messageData = new byte[length];
             Array.Copy(data, HEADER_LENGTH, messageData, 0, length);
-            return new DataProtocol(processID, type1, type2, messageData );
+            return new DataProtocol(processID, processType, threadType, messageData );
         }
 
 
@@ -113,8 +113,8 @@ namespace com.clientassist.protocol
     {
         public int Status;
 
-        public PortStatusProtocol(int processID, ProcessType type1, ThreadType type2, int status)
-            : base(processID, type1, type2)
+        public PortStatusProtocol(int processID, ProcessType processType, ThreadType threadType, int status)
+            : base(processID, processType, threadType)
         {
             Status = status;
         }
@@ -135,10 +135,10 @@ namespace com.clientassist.protocol
             var HEADER_LENGTH = ProtocolDefinition.LENGTH_PROCESSID + ProtocolDefinition.LENGTH_THREADID * 2 + ProtocolDefinition.LENGTH_STATUS;
             if (data.Length < HEADER_LENGTH) return null;
             var processID = BitConverter.ToInt32(data, ProtocolDefinition.INDEX_PROCESSID);
-            var type1 = (ProcessType)data[ProtocolDefinition.INDEX_PROCESSTYPE];
-            var type2 = (ThreadType)data[ProtocolDefinition.INDEX_THREADTYPE];
+            var processType = (ProcessType)data[ProtocolDefinition.INDEX_PROCESSTYPE];
+            var threadType = (ThreadType)data[ProtocolDefinition.INDEX_THREADTYPE];
             var length = BitConverter.ToInt32(data, ProtocolDefinition.INDEX_PORTSTATUS);
-            return new PortStatusProtocol(processID, type1, type2, length);
+            return new PortStatusProtocol(processID, processType, threadType, length);
         }
 
 
@@ -154,8 +154,8 @@ namespace com.clientassist.protocol
         public byte loginstatus;
         public string serverIp;
 
-        public ClientStatusProtocol(int processID, ProcessType type1, ThreadType type2, int _teamid, int _clientid, byte _loginstatus, string _serverIp)
-            : base(processID, type1, type2)
+        public ClientStatusProtocol(int processID, ProcessType processType, ThreadType threadType, int _teamid, int _clientid, byte _loginstatus, string _serverIp)
+            : base(processID, processType, threadType)
         {
             teamid = _teamid;
             clientid = _clientid;
@@ -187,13 +187,13 @@ namespace com.clientassist.protocol
                        sizeof(int) + sizeof(int) + sizeof(byte) + ProtocolDefinition.LENGTH_SERVERIP;
             if (data.Length < HEADER_LENGTH) return null;
             var processID = BitConverter.ToInt32(data, ProtocolDefinition.INDEX_PROCESSID);
-            var type1 = (ProcessType)data[ProtocolDefinition.INDEX_PROCESSTYPE];
-            var type2 = (ThreadType)data[ProtocolDefinition.INDEX_THREADTYPE];
+            var processType = (ProcessType)data[ProtocolDefinition.INDEX_PROCESSTYPE];
+            var threadType = (ThreadType)data[ProtocolDefinition.INDEX_THREADTYPE];
             var _teamid = BitConverter.ToInt32(data, ProtocolDefinition.INDEX_TEAMID);
             var _clientid = BitConverter.ToInt32(data, ProtocolDefinition.INDEX_CLIENTID);
             var _loginstatus = data[ProtocolDefinition.INDEX_LOGINSTATUS];
             var _serverIp = System.Text.Encoding.ASCII.GetString(data, ProtocolDefinition.INDEX_SERVERIP, ProtocolDefinition.LENGTH_SERVERIP).Trim('\0');
-            return new ClientStatusProtocol(processID, type1, type2, _teamid, _clientid, _loginstatus, _serverIp);
+            return new ClientStatusProtocol(processID, processType, threadType, _teamid, _clientid, _loginstatus, _serverIp);
         }
 
 
@@ -208,8 +208,8 @@ namespace com.clientassist.protocol
         public int res1;
         public int res2;
         public byte res3;
-        public ClientCloseProtocol(int processID, ProcessType type1, ThreadType type2, int _res1, int _res2, byte _res3)
-            : base(processID, type1, type2)
+        public ClientCloseProtocol(int processID, ProcessType processType, ThreadType threadType, int _res1, int _res2, byte _res3)
+            : base(processID, processType, threadType)
         {
             res1 = _res1;
             res2 = _res2;
@@ -236,12 +236,12 @@ namespace com.clientassist.protocol
                        sizeof(int) + sizeof(int) + sizeof(byte);
             if (data.Length < HEADER_LENGTH) return null;
             var processID = BitConverter.ToInt32(data, ProtocolDefinition.INDEX_PROCESSID);
-            var type1 = (ProcessType)data[ProtocolDefinition.INDEX_PROCESSTYPE];
-            var type2 = (ThreadType)data[ProtocolDefinition.INDEX_THREADTYPE];
+            var processType = (ProcessType)data[ProtocolDefinition.INDEX_PROCESSTYPE];
+            var threadType = (ThreadType)data[ProtocolDefinition.INDEX_THREADTYPE];
             var _res1 = BitConverter.ToInt32(data, ProtocolDefinition.INDEX_data1);
             var _res2 = BitConverter.ToInt32(data, ProtocolDefinition.INDEX_data2);
             var _res3 = data[ProtocolDefinition.INDEX_data3];
-            return new ClientCloseProtocol(processID, type1, type2, _res1, _res2, _res3);
+            return new ClientCloseProtocol(processID, processType, threadType, _res1, _res2, _res3);
         }
     }
 
@@ -251,8 +251,8 @@ namespace com.clientassist.protocol
     public class MarkerInfoProtocol : ProtocolBase
     {
         public MarkDetectResult markerInfo;
-        public MarkerInfoProtocol(int processID, ProcessType type1, ThreadType type2, MarkDetectResult info)
-            : base(processID, type1, type2)
+        public MarkerInfoProtocol(int processID, ProcessType processType, ThreadType threadType, MarkDetectResult info)
+            : base(processID, processType, threadType)
         {
             markerInfo = info;
         }
@@ -293,8 +293,8 @@ namespace com.clientassist.protocol
                                 sizeof(byte) + sizeof(ushort) + sizeof(ushort);
             if (data.Length < HEADER_LENGTH) return null;
             var processID = BitConverter.ToInt32(data, ProtocoDefinationVideo.INDEX_PROCESSID);
-            var type1 = (ProcessType)data[ProtocoDefinationVideo.INDEX_PROCESSTYPE];
-            var type2 = (ThreadType)data[ProtocoDefinationVideo.INDEX_THREADTYPE];
+            var processType = (ProcessType)data[ProtocoDefinationVideo.INDEX_PROCESSTYPE];
+            var threadType = (ThreadType)data[ProtocoDefinationVideo.INDEX_THREADTYPE];
 
             var markerInfo = new MarkDetectResult();
 
@@ -313,7 +313,7 @@ namespace com.clientassist.protocol
             markerInfo.color = data[ProtocoDefinationVideo.INDEX_COLOR];
             markerInfo.marker_id = BitConverter.ToUInt16(data, ProtocoDefinationVideo.INDEX_MARK_ID);
             markerInfo.distance = BitConverter.ToUInt16(data, ProtocoDefinationVideo.INDEX_MARK_DISTANCE);
-            return new MarkerInfoProtocol(processID, type1, type2, markerInfo);
+            return new MarkerInfoProtocol(processID, processType, threadType, markerInfo);
         }
     }
 }

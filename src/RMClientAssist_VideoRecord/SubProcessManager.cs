@@ -10,9 +10,9 @@ public class SubProcessStatusProtocol : ProtocolBase
     public byte VideoStatus;
     public byte MarkerStatus;
 
-    public SubProcessStatusProtocol(int processID, ProcessType type1, ThreadType type2, 
+    public SubProcessStatusProtocol(int processID, ProcessType processType, ThreadType threadType, 
          byte rcStatus, byte ycStatus, byte videoStatus, byte markerStatus)
-        : base(processID, type1, type2)
+        : base(processID, processType, threadType)
     {
         RCStatus = rcStatus;
         YCStatus = ycStatus;
@@ -45,12 +45,12 @@ public class SubProcessStatusProtocol : ProtocolBase
         if (data.Length < HEADER_LENGTH) return null;
        
         var processID = BitConverter.ToInt32(data, ProtocoDefinationVideo.INDEX_PROCESSID);
-        var type1 = (ProcessType)data[ProtocoDefinationVideo.INDEX_PROCESSTYPE];
-        var type2 = (ThreadType)data[ProtocoDefinationVideo.INDEX_THREADTYPE];
+        var processType = (ProcessType)data[ProtocoDefinationVideo.INDEX_PROCESSTYPE];
+        var threadType = (ThreadType)data[ProtocoDefinationVideo.INDEX_THREADTYPE];
         var rcStatus = data[ProtocoDefinationVideo.INDEX_RCSTATUS];
         var ycStatus = data[ProtocoDefinationVideo.INDEX_YCSTATUS];
         var videoStatus = data[ProtocoDefinationVideo.INDEX_VIDEOSTATUS];
         var markerStatus = data[ProtocoDefinationVideo.INDEX_MARKERSTATUS];
-        return new SubProcessStatusProtocol(processID, type1, type2, rcStatus, ycStatus, videoStatus, markerStatus);
+        return new SubProcessStatusProtocol(processID, processType, threadType, rcStatus, ycStatus, videoStatus, markerStatus);
     }
 }

@@ -25,8 +25,8 @@ public class VideoSerialPortThread : SerialPortThread
         m_loop.AddEvent((int)EventID.TimerTick, OnTimerTick);
         //进入死循环：处理消息
         BaseEvent e = null;
-        var f = true;
-        while (f)
+        var running = true;
+        while (running)
         {
             try
             {
@@ -40,7 +40,7 @@ public class VideoSerialPortThread : SerialPortThread
                     if (e.id == (int)EventID.QuitThread)
                     {
                         OnQuitThread();
-                        f = false;
+                        running = false;
                         break;
                     }
 
@@ -226,9 +226,9 @@ public class VideoSerialPortThread : SerialPortThread
 
             //数据校验
             var size = (int)(header.sof.v1.Length);
-            var d = CRCCheck_VideoSerialPort.GetCRC16(m_cache, header.sof.v1.Length - 2);
-            if ((((d >> 0) & 0xFF) == m_cache[header.sof.v1.Length - 2]) &&
-                (((d >> 8) & 0xFF) == m_cache[header.sof.v1.Length - 1]))
+            var crc = CRCCheck_VideoSerialPort.GetCRC16(m_cache, header.sof.v1.Length - 2);
+            if ((((crc >> 0) & 0xFF) == m_cache[header.sof.v1.Length - 2]) &&
+                (((crc >> 8) & 0xFF) == m_cache[header.sof.v1.Length - 1]))
             {
                 //通过所有校验，开始解析数据
                 var length = size - 11 - 2;
