@@ -6,7 +6,6 @@ using System.Threading;
 using System.Runtime.InteropServices;
 using System.Net;
 using System.Net.Sockets;
-using static System.Runtime.InteropServices.JavaScript.JSType;
 using System.Diagnostics;
 
 public class RobotUDPThread : WorkerThread
@@ -85,7 +84,7 @@ public class RobotUDPThread : WorkerThread
 
     bool OnReceiveUDPProto()
     {
-        if (m_udpclient == null || m_udpclient == null)
+        if (m_udpclient == null)
         {
             return false;
         }
@@ -140,7 +139,7 @@ public class RobotUDPThread : WorkerThread
         }
         catch (System.Exception ex)
         {
-            Debuger.Log("RobotUDPThread", string.Format("发送UDP包异常"));
+            Debuger.Log("RobotUDPThread", "发送UDP包异常");
             Debuger.Log("RobotUDPThread", ex.Message + ex.StackTrace);
         }
     }

@@ -294,8 +294,7 @@ public class SerialPortThread : WorkerThread
         _writeThread = null;
 
         // 清空写队列中的残留数据（端口已关闭，没有意义了）
-        byte[] __discard;
-        while (_writeQueue.TryTake(out __discard)) { }
+        while (_writeQueue.TryTake(out _)) { }
         m_isConnected = false;
 
         Debuger.Log(DebugLogEnum.GAMESERVICE, "关闭" + threadName + "串口完成");

@@ -93,11 +93,11 @@ public class VideoSerialPortThread : SerialPortThread
         Array.Copy(headerbuf, packdata, headerLen);
         if ((data != null) && (sendlen > 0))
         {
-            Array.Copy(data, 0, packdata, headerLen, (int)sendlen);
+            Array.Copy(data, 0, packdata, headerLen, sendlen);
         }
-        var crc16buf = CRCCheck_VideoSerialPort.GetCRC16(packdata, headerLen + (int)sendlen);
+        var crc16buf = CRCCheck_VideoSerialPort.GetCRC16(packdata, headerLen + sendlen);
         var crc16b = ProtoManager.StructToBytes(crc16buf);
-        Array.Copy(crc16b, 0, packdata, headerLen + (int)sendlen, crc16b.Length);
+        Array.Copy(crc16b, 0, packdata, headerLen + sendlen, crc16b.Length);
         SendProto(packdata);
     }
 
@@ -225,7 +225,7 @@ public class VideoSerialPortThread : SerialPortThread
                 break;
 
             //数据校验
-            var size = (int)(header.sof.v1.Length);
+            int size = header.sof.v1.Length;
             var crc = CRCCheck_VideoSerialPort.GetCRC16(m_cache, header.sof.v1.Length - 2);
             if ((((crc >> 0) & 0xFF) == m_cache[header.sof.v1.Length - 2]) &&
                 (((crc >> 8) & 0xFF) == m_cache[header.sof.v1.Length - 1]))
@@ -258,7 +258,7 @@ public class VideoSerialPortThread : SerialPortThread
     public void OnTimerTick(TimerTickEvent ev)
     {
         var tick = DateTime.Now;
-        if ((tick - m_lastTime).TotalMilliseconds > 1000.0f)
+        if ((tick - m_lastTime).TotalMilliseconds > 1000)
         {
             m_lastTime = tick;
             OnCheckDeviceNodes();
@@ -289,7 +289,7 @@ public class VideoSerialPortThread : SerialPortThread
     {
         var headerLen = Marshal.SizeOf(typeof(T_V1_HEADER));
         //头部开始校验字节不对，往前挪一位
-        if (m_cache[0] != (byte)0x55)
+        if (m_cache[0] != 0x55)
         {
             return false;
         }

@@ -79,7 +79,7 @@ public class RedundancyThread : WorkerThread
                         up_bandwidth += (uint)recvlen;
                         Marshal.Copy(buf, buf_output, 0, recvlen);
 
-                        if (GetCMDID(buf_output) == 777)
+                        if (GetCMDID(buf_output) == 0x0309)
                         {
                             CCS2025ReverseLinkDataEvent frameEvent = new CCS2025ReverseLinkDataEvent();
                             frameEvent.data = GetSubData(buf_output, recvlen);

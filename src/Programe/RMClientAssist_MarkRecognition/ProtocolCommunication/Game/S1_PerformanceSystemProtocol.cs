@@ -31,8 +31,6 @@ public class S1_PerformanceSystemProtocol : ProtocolBase
             return null;
         }
         int ProcessID = BitConverter.ToInt32(data, 0);
-        byte ProcessTYPE = data[4];
-        byte ThreadTYPE = data[5];
         byte isCCValid = data[6];
         return new S1_PerformanceSystemProtocol(ProcessID, isCCValid);
 
