@@ -5,7 +5,7 @@ using System.Text;
 
 namespace RMClientAssist.Tests;
 
-// The calls the first commit offers beside the threads, called in this process.
+// The calls the program offers beside the threads, called in this process.
 public class LibraryTests
 {
     [Fact]

@@ -1,6 +1,6 @@
 namespace RMClientAssist_MarkRecognition;
 
-// 标记点识别进程的线程：第一版中没有识别器，只运行自己的事件循环直到退出事件
+// 标记点识别进程的线程：只运行自己的事件循环直到退出事件
 public class MakerThread : WorkerThread
 {
     public MakerThread(EventLoop loop) : base(loop)
