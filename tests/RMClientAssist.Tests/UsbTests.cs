@@ -54,5 +54,15 @@ public class UsbTests
         Assert.True(run.WaitLog("图传日志线程usbDevice已关闭"));
         Directory.CreateDirectory(video);
         Assert.NotNull(run.ReceiveData(ProtocolType.ConnectUpdate, ThreadType.Video2025USBPort, d => d[0] == 1));
+
+        // bytes logged since the last flush reach disk when the client closes
+        Directory.CreateDirectory(log);
+        Append(Path.Combine(log, "ep02"), logBytes);
+        Assert.True(SpinWait.SpinUntil(() => new FileInfo(logFile).Length == 2 * logBytes.Length, 5000));
+        Append(Path.Combine(log, "ep02"), new byte[] { 1, 2, 3 });
+        Thread.Sleep(300);
+        run.SendClientClose();
+        Assert.True(run.WaitExit(5000));
+        Assert.Equal(2 * logBytes.Length + 3, new FileInfo(logFile).Length);
     }
 }

@@ -3,7 +3,7 @@ using System.IO;
 using System.Threading;
 
 // 高频二进制日志：字节原样追加到 folder 下以前缀和时间命名的文件，缓冲 bufferSize 字节，
-// 下一次写入会超过 maxFileSize 时换新文件；缓冲内容每秒落盘一次
+// 下一次写入会超过 maxFileSize 时换新文件；缓冲内容每秒落盘一次，进程退出时落盘并关闭文件
 public class HighFrequencyBinaryLogger
 {
     private readonly string m_folder;
@@ -24,6 +24,7 @@ public class HighFrequencyBinaryLogger
         m_bufferSize = bufferSize;
         m_maxFileSize = maxFileSize;
         m_flushTimer = new Timer(_ => Flush(), null, 1000, 1000);
+        AppDomain.CurrentDomain.ProcessExit += (sender, e) => Close();
     }
 
     public void Log(byte[] data)
@@ -55,6 +56,15 @@ public class HighFrequencyBinaryLogger
         catch (Exception ex)
         {
             Debuger.Warning(DebugLogEnum.GAMESERVICE, "日志落盘失败:" + ex.Message);
+        }
+    }
+
+    private void Close()
+    {
+        m_flushTimer.Dispose();
+        lock (m_lock)
+        {
+            m_stream?.Dispose();
         }
     }
 }
