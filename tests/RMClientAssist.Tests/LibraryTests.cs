@@ -85,6 +85,7 @@ public class LibraryTests
         var part = (T_V1_HEADER)ProtoManager.BytesToStruct(bytes.Take(4).ToArray(), 0, typeof(T_V1_HEADER));
         Assert.Equal(300, part.sof.v1.Length);
         Assert.Equal(0x42, part.crc8);
+        Assert.Equal(new byte[7], ProtoManager.StructToBytes(part).Skip(4));
         Assert.Equal(7, ProtoManager.GetPCHeaderLen());
         Assert.Equal(14, ProtoManager.GetV3HeaderLen());
     }

@@ -47,6 +47,7 @@ public class ProtoManager
         if (size > bytes.Length - startIndex)
         {
             IntPtr structPtr = Marshal.AllocHGlobal(size);
+            Marshal.Copy(new byte[size], 0, structPtr, size);
             Marshal.Copy(bytes, startIndex, structPtr, bytes.Length - startIndex);
             object objPacket = Marshal.PtrToStructure(structPtr, type);
             Marshal.FreeHGlobal(structPtr);
