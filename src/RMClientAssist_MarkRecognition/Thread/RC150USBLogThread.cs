@@ -301,6 +301,7 @@ public class RC150USBLogThread
         if (!usbDevice.IsOpen)
         {
             Debuger.Log(DebugLogEnum.GAMESERVICE, string.Format("图传日志线程图传USB已经属于关闭状态，直接返回"));
+            usbDevice = null;
             m_isConnected = false;
 
             return;

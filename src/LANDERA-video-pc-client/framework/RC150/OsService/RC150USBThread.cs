@@ -250,6 +250,7 @@ public class RC150USBThread
         if (!usbDevice.IsOpen)
         {
             Debuger.Log(DebugLogEnum.GAMESERVICE, string.Format("图传USB已经属于关闭状态，直接返回"));
+            usbDevice = null;
             m_isConnected = false;
             return;
         }
