@@ -202,6 +202,8 @@ public class RedundancyThread : WorkerThread
         {
             notifier.Clear();
         }
+        Marshal.FreeHGlobal(buf);
+        Marshal.FreeHGlobal(buf_encode);
     }
 
     // 下行数据冗余处理
