@@ -145,8 +145,11 @@ public class Video2025SerialPortThread : SerialPortThread
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Debuger.Error(DebugLogEnum.GAMESERVICE, m_loop.name + " 事件处理异常:" + ex);
+                // 队列里余下的事件不等下一次信号，接着处理
+                m_loop.messageEvent.Set();
             }
         }
         Debuger.Log(DebugLogEnum.GAMESERVICE, "VideoPortThread Exit");

@@ -47,8 +47,11 @@ public class VideoSerialPortThread : SerialPortThread
                     m_loop.SendEvent(e);
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                Debuger.Error(DebugLogEnum.GAMESERVICE, m_loop.name + " 事件处理异常:" + ex);
+                // 队列里余下的事件不等下一次信号，接着处理
+                m_loop.messageEvent.Set();
             }
         }
 
